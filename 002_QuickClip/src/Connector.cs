@@ -41,7 +41,7 @@ namespace QuickClip
 
         public static string DecodeSecurePassword(System.Security.SecureString value)
         {
-            return System.Runtime.InteropServices.Marshal.PtrToStringAuto(System.Runtime.InteropServices.Marshal.SecureStringToBSTR(value));
+            return System.Runtime.InteropServices.Marshal.PtrToStringBSTR(System.Runtime.InteropServices.Marshal.SecureStringToBSTR(value));
         }
 
 
