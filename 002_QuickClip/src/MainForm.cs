@@ -477,9 +477,9 @@ namespace QuickClip
                         break;
                     case Keys.F5:
                         DialogResult Result = CheckDirtySave(true, ConfirmSaveType.Refresh);
-                        // OK means nothing was dirty and No means the user chose to discard; both
-                        // reload from the server.
-                        if ((Result == DialogResult.OK) || (Result == DialogResult.No))
+                        // OK means nothing was dirty, Yes that the changes were saved and No that
+                        // they are discarded; all three reload from the server, only Cancel stays.
+                        if (Result != DialogResult.Cancel)
                         {
                             RefreshTree();
                         }
