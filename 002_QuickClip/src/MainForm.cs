@@ -146,6 +146,9 @@ namespace QuickClip
         {
             if (disposing && (components != null))
             {
+                // Mono's NotifyIcon(IContainer) does not add the icon to the container, and a tray
+                // icon left to the finalizer hangs or crashes the process at exit.
+                notifyIcon.Dispose();
                 components.Dispose();
             }
             base.Dispose(disposing);

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Windows.Forms;
 using System.Threading;
 
@@ -21,6 +22,9 @@ namespace QuickClip
 
             //Prevent multiple instances from starting
             Mutex mutex = new Mutex(true, "mux_" + Application.ProductName.ToLower(), out created);
+            // Mono's named mutexes are not seen by other processes; a lock on a file is.
+            FileStream lockFile = new FileStream(Path.Combine(Path.GetTempPath(), "mux_" + Application.ProductName.ToLower()), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+            try { lockFile.Lock(0, 1); } catch (IOException) { created = false; }
 
             if (!created)
             {
@@ -42,14 +46,19 @@ namespace QuickClip
                 Connector.BaseURL= RegistryHelper.GetString("url", "http://clipserver.example/");
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                // The form is created but not passed to Run, so the message loop keeps running
-                // after it closes until Application.Exit is called.
+                // The form is created but not passed to Run, which would show it; the message loop
+                // ends when the form has really closed (Ctrl+close or Application.Exit).
                 MainForm frm = new MainForm();
+                frm.FormClosed += delegate { Application.ExitThread(); };
                 Application.Run();
+                // The form was never shown when the sign-in was cancelled, so Application.Exit
+                // left it, with its tray icon, undisposed.
+                frm.Dispose();
             }
             // Keeps the mutex alive until Main returns; otherwise it could be collected and a
             // second instance allowed to start.
             GC.KeepAlive(mutex);
+            GC.KeepAlive(lockFile);
         }
 
 
