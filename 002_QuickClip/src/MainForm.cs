@@ -543,8 +543,8 @@ namespace QuickClip
         private void MainForm_Deactivate(object sender, EventArgs e)
         {
             // Forces contentView's Validated handler, so typed text reaches the ClipItem before
-            // focus leaves the window.
-            Validate();
+            // focus leaves the window (ValidateChildren: Mono's Validate does nothing).
+            ValidateChildren();
         }
 
         private void DoLogin(bool forceui)
@@ -667,7 +667,7 @@ namespace QuickClip
         private DialogResult CheckDirtySave(bool Confirm,ConfirmSaveType SaveType)
         {
             // Commits pending text box edits first, or they would be missed by the dirty check.
-            Validate();
+            ValidateChildren();
             if(Root!=null&&Root.ChildNodes.HasDirtyEntries)
             {
                 return Save(Confirm,SaveType);
