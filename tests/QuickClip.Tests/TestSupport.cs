@@ -59,7 +59,11 @@ namespace QuickClip.Tests
         public SignedIn()
         {
             Connector.BaseURL = Server.BaseURL;
-            Assert.True(Connector.Login("demo", Secure("secret")));
+            // an error box closes, and the login fails the test instead of waiting
+            Timer guard = Dialogs.Answer(box => box.DialogResult = DialogResult.OK);
+            bool signedIn = Connector.Login("demo", Secure("secret"));
+            guard.Dispose();
+            Assert.True(signedIn);
         }
 
         public static System.Security.SecureString Secure(string text)

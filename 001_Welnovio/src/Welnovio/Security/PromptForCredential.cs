@@ -74,10 +74,10 @@ namespace Welnovio.Security
                 dialog.StartPosition = FormStartPosition.CenterScreen;
                 dialog.ClientSize = new Size(320, 170);
 
-                AddLabel(dialog, string.Format(Strings.Get("Message"), TargetName), 12);
-                AddLabel(dialog, Strings.Get("UserName"), 44);
+                AddLabel(dialog, string.Format(Strings.Get("Message"), TargetName), 12, 296);
+                AddLabel(dialog, Strings.Get("UserName"), 44, 96);
                 TextBox userBox = AddTextBox(dialog, UserName, 40);
-                AddLabel(dialog, Strings.Get("Password"), 74);
+                AddLabel(dialog, Strings.Get("Password"), 74, 96);
                 TextBox passwordBox = AddTextBox(dialog, "", 70);
                 passwordBox.UseSystemPasswordChar = true;
 
@@ -119,11 +119,11 @@ namespace Welnovio.Security
                 Store();
         }
 
-        private static void AddLabel(Form dialog, string text, int top)
+        private static void AddLabel(Form dialog, string text, int top, int width)
         {
             Label label = new Label();
             label.Text = text;
-            label.SetBounds(12, top + 3, top == 12 ? 296 : 96, 20);
+            label.SetBounds(12, top + 3, width, 20);
             dialog.Controls.Add(label);
         }
 
