@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Threading;
 using System.Windows.Forms;
 using System.Xml;
 using Xunit;
@@ -145,11 +146,21 @@ namespace QuickClip.Tests
                 Assert.Equal("999.0.0.0", update.Version);
 
                 bool? ok = null;
-                FileDownloader downloader = new FileDownloader(update.URL, target);
-                downloader.OnDownloadComplete += (sender, e) => ok = e.DownloadOK;
-                Stopwatch watch = Stopwatch.StartNew();
-                while (ok == null && watch.Elapsed.TotalSeconds < 20)
-                    Application.DoEvents();
+                // As on QuickClip's UI thread: the completion is posted to the message loop, after the handler is attached.
+                SynchronizationContext old = SynchronizationContext.Current;
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                try
+                {
+                    FileDownloader downloader = new FileDownloader(update.URL, target);
+                    downloader.OnDownloadComplete += (sender, e) => ok = e.DownloadOK;
+                    Stopwatch watch = Stopwatch.StartNew();
+                    while (ok == null && watch.Elapsed.TotalSeconds < 20)
+                        Application.DoEvents();
+                }
+                finally
+                {
+                    SynchronizationContext.SetSynchronizationContext(old);
+                }
                 Assert.True(ok);
                 Assert.Equal("new version", File.ReadAllText(target));
             }
