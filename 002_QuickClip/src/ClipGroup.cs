@@ -155,7 +155,7 @@ namespace QuickClip
             IsDeleted = true;
             foreach (ClipGroup cChild in ChildNodes)
             {
-                cChild.IsDeleted = true;
+                cChild.Delete();
             }
 
             foreach (ClipItem cItem in Items)

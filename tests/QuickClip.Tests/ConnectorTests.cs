@@ -107,9 +107,11 @@ namespace QuickClip.Tests
             ClipItem renamed = AddItem(keep, "Old", "text");
             ClipItem dropped = AddItem(keep, "Dropped", "text");
             ClipGroup gone = AddGroup(root, "Gone");
-            AddItem(AddGroup(gone, "Inner"), "Deep", "text");
+            ClipGroup inner = AddGroup(gone, "Inner");
+            AddItem(inner, "Deep", "text");
             root.Save(true, true);
 
+            AddItem(inner, "Added before the delete", "text");
             ClipGroup unsaved = AddGroup(root, "Never saved");
             keep.Name = "Kept";
             renamed.Title = "New";
