@@ -507,11 +507,11 @@ namespace QuickClip
             }
             if ((e.Control) && (e.KeyCode == Keys.S))
             {
-                Save(false, ConfirmSaveType.Explicit);
+                CheckDirtySave(false, ConfirmSaveType.Explicit);
             }
-            if ((e.Control) && (e.KeyCode == Keys.L))
+            // Cancel in the save question keeps the current account and its unsaved changes.
+            if ((e.Control) && (e.KeyCode == Keys.L) && (CheckDirtySave(true, ConfirmSaveType.ChangeAccount) != DialogResult.Cancel))
             {
-                CheckDirtySave(true, ConfirmSaveType.ChangeAccount);
                 DoLogin(true);
             }
         }
