@@ -116,7 +116,12 @@ namespace QuickClip
                 using (CryptoStream stream = new CryptoStream(memory, transform, CryptoStreamMode.Read))
                 {
                     byte[] results = new byte[data.Length];
-                    int bytesRead = stream.Read(results, 0, results.Length);
+                    // Read may return less than is left, so it is called until the stream ends.
+                    int bytesRead = 0, chunk;
+                    while ((chunk = stream.Read(results, bytesRead, results.Length - bytesRead)) > 0)
+                    {
+                        bytesRead += chunk;
+                    }
 
                     if (bytesRead < results.Length)
                     {
