@@ -119,6 +119,7 @@ namespace QuickClip
                 }
                 catch 
                 {
+                    hRes.Close();
                     throw new Exception(Translator.GetString("errParseResults"));
                 }
 

@@ -37,6 +37,7 @@ namespace QuickClip
 
         void client_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            ((WebClient)sender).Dispose();
             // Success means no error and no cancellation.
             DownloadCompleteEventArgs args = new DownloadCompleteEventArgs((string)e.UserState, e.Error == null && !e.Cancelled,  e.Error);
             if (OnDownloadComplete != null)

@@ -1025,6 +1025,7 @@ namespace QuickClip
                     {
                         ImExporter.Export(CurrentDialog.FileName, Root);
                     }
+                    CurrentDialog.Dispose();
             }
         }
 
@@ -1049,6 +1050,7 @@ namespace QuickClip
                             }
                         }
                     }
+                    CurrentDialog.Dispose();
             }
         }
 
