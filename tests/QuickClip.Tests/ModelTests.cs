@@ -103,7 +103,7 @@ namespace QuickClip.Tests
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(dir, "QuickClip.sln")))
                 dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
-            string[] sources = Directory.GetFiles(Path.Combine(dir, "002_QuickClip", "src"), "*.cs", SearchOption.AllDirectories);
+            string[] sources = Directory.GetFiles(Path.Combine(dir, "QuickClip", "src"), "*.cs", SearchOption.AllDirectories);
             string[] keys = sources
                 .SelectMany(f => Regex.Matches(File.ReadAllText(f), "GetString\\(@?\"(\\w+)\"\\)").Cast<Match>())
                 .Select(m => m.Groups[1].Value).Distinct().ToArray();
