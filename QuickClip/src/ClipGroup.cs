@@ -24,7 +24,7 @@ namespace QuickClip
                 _ID = value;
                 foreach (ClipGroup cChildNode in ChildNodes)
                 {
-                    cChildNode.ParentID = new Nullable<Guid>(_ID);
+                    cChildNode.ParentID = _ID;
                 }
                 foreach (ClipItem cItem in Items)
                 {

@@ -56,7 +56,7 @@ namespace QuickClip
                         }
                     }
                 }
-            } while (Nodes.Count > 0 && found != false);
+            } while (Nodes.Count > 0 && found);
 
             // Items whose GroupID matches no group in the tree are dropped.
             foreach (ClipItem i in Items)

@@ -85,12 +85,11 @@ namespace QuickClip
             {
                 //construct request
                 xOut.AppendChild(xOut.CreateXmlDeclaration("1.0", "UTF-8", null));
-                XmlNode iReq = xOut.CreateElement("request");
-                xOut.AppendChild(CreateRequest((XmlElement)iReq, Action, Parameters));
+                XmlElement iReq = xOut.CreateElement("request");
+                xOut.AppendChild(CreateRequest(iReq, Action, Parameters));
 
                 //send request
-                string xML = xOut.InnerXml;
-                byte[] bOut = System.Text.Encoding.UTF8.GetBytes(xML);
+                byte[] bOut = System.Text.Encoding.UTF8.GetBytes(xOut.InnerXml);
                 HttpWebRequest hReq = (HttpWebRequest)HttpWebRequest.Create(Connector.BaseURL + Connector.ClientURL);
                 hReq.Method = "POST";
                 hReq.ContentLength = bOut.Length;
@@ -367,8 +366,7 @@ namespace QuickClip
                 if (itemOK)
                 {
                     XmlNode xRes = GetXML(rAction, keys);
-                    Guid newId = new Guid(GetResultCode(xRes));
-                    Item.ID = newId;
+                    Item.ID = new Guid(GetResultCode(xRes));
                 }
 
                 return true;
@@ -405,8 +403,7 @@ namespace QuickClip
                 if (itemOK)
                 {
                     XmlNode xRes = GetXML(rAction, keys);
-                    Guid newId = new Guid(GetResultCode(xRes));
-                    Group.ID = newId;
+                    Group.ID = new Guid(GetResultCode(xRes));
                 }
                 return true;
             }

@@ -8,12 +8,10 @@ namespace QuickClip
         public Icon Icon;
 
         /// <summary>
-        /// Chains to the two-argument constructor with no icon; the repeated Text assignment has no
-        /// further effect.
+        /// Chains to the two-argument constructor with no icon.
         /// </summary>
         public ConnectorStatusEvent(string Text): this(Text,null)
         {
-            this.Text = Text;
         }
 
         public ConnectorStatusEvent(string Text, Icon icon)

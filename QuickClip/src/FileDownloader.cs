@@ -32,7 +32,7 @@ namespace QuickClip
             wc.DownloadProgressChanged += new DownloadProgressChangedEventHandler(client_DownloadProgressChanged);
             wc.DownloadFileCompleted += new AsyncCompletedEventHandler(client_DownloadFileCompleted);
             // The target filename travels as UserState so the completion handler can report it.
-            wc.DownloadFileAsync(new Uri(url), filename, (object)filename);
+            wc.DownloadFileAsync(new Uri(url), filename, filename);
         }
 
         void client_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)

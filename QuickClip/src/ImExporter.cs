@@ -59,8 +59,7 @@ namespace QuickClip
                 doc.XmlResolver = null;
                 doc.Load(filename);
                 XmlNode rootnode = doc.SelectSingleNode("//quickclip/group[@name='root']");
-                ClipGroup rootgroup = XMLToGroup(rootnode);
-                return rootgroup;
+                return XMLToGroup(rootnode);
             }
             catch
             {

@@ -116,11 +116,7 @@ namespace QuickClip
         /// </summary>
         public long LastUpdateCheck
         {
-            get
-            {
-                string ValueName = @"lastupdatecheck";
-                return RegistryHelper.GetLong(ValueName, DateTime.MinValue.Ticks);
-            }
+            get { return RegistryHelper.GetLong(@"lastupdatecheck", DateTime.MinValue.Ticks); }
             set { RegistryHelper.SetLong(@"lastupdatecheck", value); }
         }
 
