@@ -546,7 +546,7 @@ namespace QuickClip
         private void DoLogin(bool forceui)
         {
             bool Success = false;
-            bool Abort = true;
+            bool KeepPrompting = true;
             int PromptCount = 0;
             // Removes any user and pass values kept in the registry; credentials are only
             // persisted through the credential prompt.
@@ -554,35 +554,35 @@ namespace QuickClip
             RegistryHelper.RootKey.DeleteValue(@"pass", false);
             // The loop repeats after a failed login and stops only on success or when the user
             // cancels the prompt.
-            while ((!Success) && (Abort))
+            while ((!Success) && (KeepPrompting))
             {
-                using (PromptForCredential Form = new PromptForCredential())
+                using (PromptForCredential Prompt = new PromptForCredential())
                 {
-                    Form.TargetName = Application.ProductName;
-                    Form.ExcludeCertificates = true;
-                    Form.ExpectConfirmation = true;
-                    Form.GenericCredentials = true;
+                    Prompt.TargetName = Application.ProductName;
+                    Prompt.ExcludeCertificates = true;
+                    Prompt.ExpectConfirmation = true;
+                    Prompt.GenericCredentials = true;
                     // From the second attempt on the dialog is always shown, so stored credentials
                     // that just failed are not silently reused.
-                    Form.AlwaysShowUI = forceui || (PromptCount > 0);
-                    Form.Persist = true;
+                    Prompt.AlwaysShowUI = forceui || (PromptCount > 0);
+                    Prompt.Persist = true;
                     PromptCount++;
-                    if (DialogResult.OK == Form.ShowDialog(this))
+                    if (DialogResult.OK == Prompt.ShowDialog(this))
                     {
-                        if (Connector.Login(Form.UserName, Form.Password))
+                        if (Connector.Login(Prompt.UserName, Prompt.Password))
                         {
                             // Credentials are confirmed for storage only after the server accepted
                             // them.
-                            if (Form.ExpectConfirmation && Form.SaveChecked)
+                            if (Prompt.ExpectConfirmation && Prompt.SaveChecked)
                             {
-                                Form.ConfirmCredentials();
+                                Prompt.ConfirmCredentials();
                             }
                             Success = true;
                         }
                     }
                     else
                     {
-                        Abort = false;
+                        KeepPrompting = false;
                     }
                 }
             }
@@ -901,8 +901,8 @@ namespace QuickClip
                 }
                 else
                 {
-                    ClipItem Product = ((ClipItemTreeNode)groupNodes.SelectedNode).ClipItem;
-                    Product.Delete();
+                    ClipItem Item = ((ClipItemTreeNode)groupNodes.SelectedNode).ClipItem;
+                    Item.Delete();
                 }
                 groupNodes.SelectedNode.Remove();
             }
@@ -923,10 +923,10 @@ namespace QuickClip
                 }
                 else if (groupNodes.SelectedNode.Parent != null)
                 {
-                    ClipItem Product = new ClipItem(Translator.GetString(@"nwItem"));
-                    Product.GroupID = ParentGroupNode.ClipGroup.ID;
-                    ParentGroupNode.ClipGroup.Items.Add(Product);
-                    AddNode = Product.GetTreeNode();
+                    ClipItem Item = new ClipItem(Translator.GetString(@"nwItem"));
+                    Item.GroupID = ParentGroupNode.ClipGroup.ID;
+                    ParentGroupNode.ClipGroup.Items.Add(Item);
+                    AddNode = Item.GetTreeNode();
                 }
                 if (AddNode != null)
                 {
@@ -953,8 +953,8 @@ namespace QuickClip
                 }
                 else
                 {
-                    ClipItem Product = ((ClipItemTreeNode)e.Node).ClipItem;
-                    Product.Title = e.Label;
+                    ClipItem Item = ((ClipItemTreeNode)e.Node).ClipItem;
+                    Item.Title = e.Label;
                 }
             }
         }
@@ -1055,13 +1055,13 @@ namespace QuickClip
             TreeNode SelectedNode = groupNodes.SelectedNode;
             if ((SelectedNode != null) && (SelectedNode.GetType().Equals(typeof(ClipItemTreeNode))))
             {
-                ClipItem Product = ((ClipItemTreeNode)SelectedNode).ClipItem;
+                ClipItem Item = ((ClipItemTreeNode)SelectedNode).ClipItem;
                 string NewContent = ((TextBox)sender).Text;
                 // Writes only on a real change, so merely leaving the box does not go through the
                 // Content setter.
-                if (string.Compare(NewContent, Product.Content) != 0)
+                if (string.Compare(NewContent, Item.Content) != 0)
                 {
-                    Product.Content = NewContent;
+                    Item.Content = NewContent;
                 }
             }
         }
