@@ -1,5 +1,3 @@
-#region
-
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -8,12 +6,6 @@ using System.Windows.Forms;
 using System.Security.Principal;
 using Welnovio.Security;
 using Microsoft.Win32;
-using Action=System.Action;
-using Application=System.Windows.Forms.Application;
-using Clipboard=System.Windows.Forms.Clipboard;
-using TextBox=System.Windows.Forms.TextBox;
-
-#endregion
 
 namespace QuickClip
 {
