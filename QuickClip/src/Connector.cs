@@ -427,7 +427,7 @@ namespace QuickClip
             }
             else
             {
-                return "";
+                return Default;
             }
         }
 
